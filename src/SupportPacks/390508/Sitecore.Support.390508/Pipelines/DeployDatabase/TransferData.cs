@@ -64,7 +64,7 @@ namespace Sitecore.Support.Azure.Pipelines.DeployDatabase
           targetConnection.InitialCatalog = targetDatabase.Name;
           var transfer = new SqlBulkCopy(targetConnection.ConnectionString, SqlBulkCopyOptions.UseInternalTransaction)
                            {
-                             BatchSize = Settings.BulkCopyBatchSize, DestinationTableName = table.Name, BulkCopyTimeout = 0
+                             BatchSize = Sitecore.Azure.Configuration.Settings.BulkCopyBatchSize, DestinationTableName = table.Name, BulkCopyTimeout = 0
                            };
           transfer.WriteToServer(reader);
         }
