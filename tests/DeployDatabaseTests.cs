@@ -51,6 +51,16 @@ namespace Tests
       Assert.Empty(SqlServer.Received(target));
     }
 
+    [Theory]
+    [InlineData(ManagersLayout)]
+    [InlineData(OlderLayout)]
+    public void TransferDataRefusesArgsWithoutTables(string layout)
+    {
+      var error = Assert.ThrowsAny<Exception>(() => Run(layout, "TransferData", SqlServer.CreateSource("web"), SqlServer.CreateTarget("web")));
+
+      Assert.Equal("transferDataTables is null", error.Message);
+    }
+
     private static void Run(string layout, string processor, Database source, Database target)
     {
       var type = Type.GetType(layout + "." + processor + ", Sitecore.Support.390508", true);

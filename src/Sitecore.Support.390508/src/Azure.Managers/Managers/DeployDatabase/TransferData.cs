@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Management.Smo;
 using Sitecore.Azure.Managers.Pipelines.BasePipeline;
 using Sitecore.Azure.Managers.Pipelines.DeployDatabase;

@@ -1,7 +1,7 @@
 namespace Sitecore.Support.Azure.Pipelines.DeployDatabase
 {
   using System.Collections.Generic;
-  using System.Data.SqlClient;
+  using Microsoft.Data.SqlClient;
   using Microsoft.SqlServer.Management.Smo;
   using Sitecore.Azure.Configuration;
   using Sitecore.Azure.Pipelines.DeployDatabase;
