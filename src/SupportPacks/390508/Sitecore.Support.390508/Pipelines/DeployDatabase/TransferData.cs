@@ -62,11 +62,13 @@ namespace Sitecore.Support.Azure.Pipelines.DeployDatabase
         {
           var targetConnection = new SqlConnectionStringBuilder(targetDatabase.Parent.ConnectionContext.ConnectionString);
           targetConnection.InitialCatalog = targetDatabase.Name;
-          var transfer = new SqlBulkCopy(targetConnection.ConnectionString, SqlBulkCopyOptions.UseInternalTransaction)
+          using (var transfer = new SqlBulkCopy(targetConnection.ConnectionString, SqlBulkCopyOptions.UseInternalTransaction)
                            {
                              BatchSize = Sitecore.Azure.Configuration.Settings.BulkCopyBatchSize, DestinationTableName = table.Name, BulkCopyTimeout = 0
-                           };
-          transfer.WriteToServer(reader);
+                           })
+          {
+            transfer.WriteToServer(reader);
+          }
         }
       }
 
