@@ -62,7 +62,7 @@ namespace Sitecore.Support.Azure.Managers.Pipelines.DeployDatabase
       while ((index = result.IndexOf("(NOLOCK)", index + 1)) >= 0)
       {
         // if statement already contains "With" then  skip it; otherwise - add. 
-        if (!result.Substring(0, index).TrimEnd(new char[0]).EndsWith("WITH", System.StringComparison.InvariantCultureIgnoreCase))
+        if (!result.Substring(0, index).TrimEnd().EndsWith("WITH", System.StringComparison.InvariantCultureIgnoreCase))
         {
           result = "{0}  WITH (NOLOCK) {1}".FormatWith(result.Substring(0, index), result.Substring(index + "(NOLOCK)".Length));
         }
