@@ -51,18 +51,18 @@ namespace Sitecore.Support.Azure.Pipelines.DeployDatabase
       Assert.ArgumentNotNull(table, "table");
       Assert.ArgumentNotNull(targetDatabase, "targetDatabase");
 
-      var connection = new SqlConnectionStringBuilder(table.Parent.Parent.ConnectionContext.ConnectionString);
-      connection.InitialCatalog = table.Parent.Name;
+      var sourceConnectionBuilder = new SqlConnectionStringBuilder(table.Parent.Parent.ConnectionContext.ConnectionString);
+      sourceConnectionBuilder.InitialCatalog = table.Parent.Name;
 
-      using (var sqlConnection = new SqlConnection(connection.ConnectionString))
+      using (var sqlConnection = new SqlConnection(sourceConnectionBuilder.ConnectionString))
       {
         var cmd = new SqlCommand("select * from [{0}]".FormatWith(table.Name.Replace("]", "]]")), sqlConnection);
         sqlConnection.Open();
         using (var reader = cmd.ExecuteReader())
         {
-          var targetConnection = new SqlConnectionStringBuilder(targetDatabase.Parent.ConnectionContext.ConnectionString);
-          targetConnection.InitialCatalog = targetDatabase.Name;
-          using (var transfer = new SqlBulkCopy(targetConnection.ConnectionString, SqlBulkCopyOptions.UseInternalTransaction)
+          var targetConnectionBuilder = new SqlConnectionStringBuilder(targetDatabase.Parent.ConnectionContext.ConnectionString);
+          targetConnectionBuilder.InitialCatalog = targetDatabase.Name;
+          using (var transfer = new SqlBulkCopy(targetConnectionBuilder.ConnectionString, SqlBulkCopyOptions.UseInternalTransaction)
                            {
                              BatchSize = Sitecore.Azure.Configuration.Settings.BulkCopyBatchSize, DestinationTableName = table.Name, BulkCopyTimeout = 0
                            })
